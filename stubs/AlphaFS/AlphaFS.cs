@@ -7,7 +7,6 @@ namespace Alphaleonis.Win32.Filesystem
 {
     public enum MoveOptions
     {
-        None = 0,
         ReplaceExisting = 1
     }
 
