@@ -39,15 +39,14 @@ public class SyncHelperTests : IDisposable
         return Run(Exe, oldRelative == null ? args : args.Append(Path.Combine(watch, oldRelative)).ToArray());
     }
 
-    string Watched(string relative, string text = "content") => Write(Path.Combine(watch, relative), text);
+    void Watched(string relative, string text = "content") => Write(Path.Combine(watch, relative), text);
 
-    string Mirrored(string relative, string text = "old") => Write(Path.Combine(mirror, relative), text);
+    void Mirrored(string relative, string text = "old") => Write(Path.Combine(mirror, relative), text);
 
-    static string Write(string path, string text)
+    static void Write(string path, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, text);
-        return path;
     }
 
     string M(string relative) => Path.Combine(mirror, relative);
@@ -164,7 +163,7 @@ public class SyncHelperTests : IDisposable
         Watched("sub/file.txt", "new");
         Mirrored("sub/file.txt");
         var sep = Path.DirectorySeparatorChar;
-        Assert.Equal(0, Run(Exe, mirror + sep, "modified", watch + sep, Path.Combine(watch, "sub") + sep + "file.txt").Code);
+        Assert.Equal(0, Run(Exe, mirror + sep, "modified", watch + sep, Path.Combine(watch, "sub", "file.txt")).Code);
         Assert.Equal("new", File.ReadAllText(M("sub/file.txt")));
         Directory.CreateDirectory(Path.Combine(watch, "dir"));
         Assert.Equal(0, Run(Exe, mirror + sep, "New", watch + sep, Path.Combine(watch, "dir") + sep).Code);
