@@ -168,5 +168,10 @@ public class SyncHelperTests : IDisposable
         Directory.CreateDirectory(Path.Combine(watch, "dir"));
         Assert.Equal(0, Run(Exe, mirror + sep, "New", watch + sep, Path.Combine(watch, "dir") + sep).Code);
         Assert.True(Directory.Exists(M("dir")));
+        // A root target stays a root: with target "/" the mirror path is the path below the watched folder.
+        var belowRoot = Path.Combine(mirror.TrimStart(sep), "root.txt");
+        Watched(belowRoot);
+        Assert.Equal(0, Run(Exe, sep.ToString(), "NEW", watch, Path.Combine(watch, belowRoot)).Code);
+        Assert.True(File.Exists(M("root.txt")));
     }
 }

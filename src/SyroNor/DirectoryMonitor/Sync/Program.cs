@@ -47,7 +47,8 @@ namespace SyroNor.DirectoryMonitor.Sync
             }
 
             // NOTE all parameters label directories with a trailing directory seperator so we trim them first just to noormalize things just in case
-            var statePath = args[0].TrimEnd(AlphaleonisPath.DirectorySeparatorChar);
+            // The target keeps one separator, so a drive root such as D:\ stays a root and is not made drive-relative.
+            var statePath = args[0].TrimEnd(AlphaleonisPath.DirectorySeparatorChar) + AlphaleonisPath.DirectorySeparatorChar;
             // Upper-casing lets the event name match in any case, e.g. "new" or "Renamed".
             var eventType = args[1].ToUpperInvariant();
             var watchPath = args[2].TrimEnd(AlphaleonisPath.DirectorySeparatorChar);
