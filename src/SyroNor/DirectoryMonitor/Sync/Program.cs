@@ -48,7 +48,7 @@ namespace SyroNor.DirectoryMonitor.Sync
 
             // NOTE all parameters label directories with a trailing directory seperator so we trim them first just to noormalize things just in case
             // The target keeps one separator, so a drive root such as D:\ stays a root and is not made drive-relative.
-            var statePath = args[0].TrimEnd(AlphaleonisPath.DirectorySeparatorChar) + AlphaleonisPath.DirectorySeparatorChar;
+            var targetPath = args[0].TrimEnd(AlphaleonisPath.DirectorySeparatorChar) + AlphaleonisPath.DirectorySeparatorChar;
             // Upper-casing lets the event name match in any case, e.g. "new" or "Renamed".
             var eventType = args[1].ToUpperInvariant();
             var watchPath = args[2].TrimEnd(AlphaleonisPath.DirectorySeparatorChar);
@@ -58,7 +58,7 @@ namespace SyroNor.DirectoryMonitor.Sync
             // Remove throw before the try block, so it does not exit with 2.
             var eventFullPath = args[3].TrimEnd(AlphaleonisPath.DirectorySeparatorChar);
             // NOTE calculate the full path to sync (this is necessary because instead of monitoring all files it is only monitoring the parent folder being synchronised)
-            var syncFullPath = AlphaleonisPath.Combine(statePath, eventFullPath.Remove(0, watchPath.Length + 1));
+            var syncFullPath = AlphaleonisPath.Combine(targetPath, eventFullPath.Remove(0, watchPath.Length + 1));
 
 
             try
@@ -136,7 +136,7 @@ namespace SyroNor.DirectoryMonitor.Sync
                     // The old path is normalised and mapped into the mirror the same way as the
                     // event path.
                     var oldeventfullfile = args[4].TrimEnd(AlphaleonisPath.DirectorySeparatorChar);
-                    var oldsyncfullfile = AlphaleonisPath.Combine(statePath, oldeventfullfile.Remove(0, watchPath.Length + 1));
+                    var oldsyncfullfile = AlphaleonisPath.Combine(targetPath, oldeventfullfile.Remove(0, watchPath.Length + 1));
 
                     // This moves the existing mirror entry, and ReplaceExisting overwrites
                     // anything already under the new name.
