@@ -49,7 +49,7 @@ public class SyncHelperTests : IDisposable
         File.WriteAllText(path, text);
     }
 
-    string M(string relative) => Path.Combine(mirror, relative);
+    string MirrorPath(string relative) => Path.Combine(mirror, relative);
 
     [Fact]
     public void TooFewArgumentsPrintUsageAndExit1()
@@ -64,7 +64,7 @@ public class SyncHelperTests : IDisposable
     {
         Watched("a/b/file.txt");
         Assert.Equal(0, Sync("NEW", "a/b/file.txt").Code);
-        Assert.Equal("content", File.ReadAllText(M("a/b/file.txt")));
+        Assert.Equal("content", File.ReadAllText(MirrorPath("a/b/file.txt")));
     }
 
     [Fact]
@@ -72,20 +72,20 @@ public class SyncHelperTests : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(watch, "dir"));
         Assert.Equal(0, Sync("NEW", "dir").Code);
-        Assert.True(Directory.Exists(M("dir")));
+        Assert.True(Directory.Exists(MirrorPath("dir")));
     }
 
     [Fact]
     public void NewOfAGoneSourceDeletesTheLeftoverAndExits2()
     {
         Mirrored("gone.txt");
-        Directory.CreateDirectory(M("gonedir/inner"));
+        Directory.CreateDirectory(MirrorPath("gonedir/inner"));
         var (code, output) = Sync("NEW", "gone.txt");
         Assert.Equal(2, code);
         Assert.Contains("is missing", output);
-        Assert.False(File.Exists(M("gone.txt")));
+        Assert.False(File.Exists(MirrorPath("gone.txt")));
         Assert.Equal(2, Sync("MODIFIED", "gonedir").Code);
-        Assert.False(Directory.Exists(M("gonedir")));
+        Assert.False(Directory.Exists(MirrorPath("gonedir")));
     }
 
     [Fact]
@@ -95,8 +95,8 @@ public class SyncHelperTests : IDisposable
         Mirrored("dir/inner/file.txt");
         Assert.Equal(0, Sync("DELETED", "file.txt").Code);
         Assert.Equal(0, Sync("DELETED", "dir").Code);
-        Assert.False(File.Exists(M("file.txt")));
-        Assert.False(Directory.Exists(M("dir")));
+        Assert.False(File.Exists(MirrorPath("file.txt")));
+        Assert.False(Directory.Exists(MirrorPath("dir")));
         var (code, output) = Sync("DELETED", "dir");
         Assert.Equal(2, code);
         Assert.Contains("does not exist", output);
@@ -110,10 +110,10 @@ public class SyncHelperTests : IDisposable
         Mirrored("olddir/file.txt");
         Assert.Equal(0, Sync("RENAMED", "new.txt", "old.txt").Code);
         Assert.Equal(0, Sync("RENAMED", "newdir", "olddir").Code);
-        Assert.False(File.Exists(M("old.txt")));
-        Assert.Equal("moved", File.ReadAllText(M("new.txt")));
-        Assert.True(File.Exists(M("newdir/file.txt")));
-        Assert.False(Directory.Exists(M("olddir")));
+        Assert.False(File.Exists(MirrorPath("old.txt")));
+        Assert.Equal("moved", File.ReadAllText(MirrorPath("new.txt")));
+        Assert.True(File.Exists(MirrorPath("newdir/file.txt")));
+        Assert.False(Directory.Exists(MirrorPath("olddir")));
     }
 
     [Fact]
@@ -123,8 +123,8 @@ public class SyncHelperTests : IDisposable
         Directory.CreateDirectory(Path.Combine(watch, "renameddir"));
         Assert.Equal(0, Sync("RENAMED", "renamed.txt", "was.txt").Code);
         Assert.Equal(0, Sync("RENAMED", "renameddir", "wasdir").Code);
-        Assert.Equal("content", File.ReadAllText(M("renamed.txt")));
-        Assert.True(Directory.Exists(M("renameddir")));
+        Assert.Equal("content", File.ReadAllText(MirrorPath("renamed.txt")));
+        Assert.True(Directory.Exists(MirrorPath("renameddir")));
     }
 
     [Fact]
@@ -133,7 +133,7 @@ public class SyncHelperTests : IDisposable
         Assert.Equal(2, Sync("RENAMED", "none.txt", "was.txt").Code);
         Watched("file.txt");
         Assert.Equal(2, Sync("RENAMED", "file.txt").Code);
-        Assert.False(File.Exists(M("file.txt")));
+        Assert.False(File.Exists(MirrorPath("file.txt")));
     }
 
     [Fact]
@@ -143,7 +143,7 @@ public class SyncHelperTests : IDisposable
         var (code, output) = Sync("ATTRIBUTES", "file.txt");
         Assert.Equal(0, code);
         Assert.Contains("Ignored event ATTRIBUTES", output);
-        Assert.False(File.Exists(M("file.txt")));
+        Assert.False(File.Exists(MirrorPath("file.txt")));
     }
 
     [Fact]
@@ -154,7 +154,7 @@ public class SyncHelperTests : IDisposable
         File.Copy(Exe, alone);
         Watched("file.txt");
         Assert.Equal(0, Run(alone, mirror, "NEW", watch, Path.Combine(watch, "file.txt")).Code);
-        Assert.True(File.Exists(M("file.txt")));
+        Assert.True(File.Exists(MirrorPath("file.txt")));
     }
 
     [Fact]
@@ -164,14 +164,14 @@ public class SyncHelperTests : IDisposable
         Mirrored("sub/file.txt");
         var sep = Path.DirectorySeparatorChar;
         Assert.Equal(0, Run(Exe, mirror + sep, "modified", watch + sep, Path.Combine(watch, "sub", "file.txt")).Code);
-        Assert.Equal("new", File.ReadAllText(M("sub/file.txt")));
+        Assert.Equal("new", File.ReadAllText(MirrorPath("sub/file.txt")));
         Directory.CreateDirectory(Path.Combine(watch, "dir"));
         Assert.Equal(0, Run(Exe, mirror + sep, "New", watch + sep, Path.Combine(watch, "dir") + sep).Code);
-        Assert.True(Directory.Exists(M("dir")));
+        Assert.True(Directory.Exists(MirrorPath("dir")));
         // A root target stays a root: with target "/" the mirror path is the path below the watched folder.
         var belowRoot = Path.Combine(mirror.TrimStart(sep), "root.txt");
         Watched(belowRoot);
         Assert.Equal(0, Run(Exe, sep.ToString(), "NEW", watch, Path.Combine(watch, belowRoot)).Code);
-        Assert.True(File.Exists(M("root.txt")));
+        Assert.True(File.Exists(MirrorPath("root.txt")));
     }
 }
