@@ -135,21 +135,21 @@ namespace SyroNor.DirectoryMonitor.Sync
                 {
                     // The old path is normalised and mapped into the mirror the same way as the
                     // event path.
-                    var oldeventfullfile = args[4].TrimEnd(AlphaleonisPath.DirectorySeparatorChar);
-                    var oldsyncfullfile = AlphaleonisPath.Combine(targetPath, oldeventfullfile.Remove(0, watchPath.Length + 1));
+                    var oldEventFullPath = args[4].TrimEnd(AlphaleonisPath.DirectorySeparatorChar);
+                    var oldSyncFullPath = AlphaleonisPath.Combine(targetPath, oldEventFullPath.Remove(0, watchPath.Length + 1));
 
                     // This moves the existing mirror entry, and ReplaceExisting overwrites
                     // anything already under the new name.
-                    if (WaitForFileLock(oldsyncfullfile, 10) && IsFile(oldsyncfullfile, true))
+                    if (WaitForFileLock(oldSyncFullPath, 10) && IsFile(oldSyncFullPath, true))
                     {
                         // RENAMED -> REMOTE FILE EXIST -> WAIT FOR REMOTE FILE LOCK -> RENAME REMOTE FILE (NOTE: no further events will follow on the same file)
-                        Console.WriteLine("DIRMON SYNC HELPER: Renaming file '" + oldsyncfullfile + "' -> " + syncFullPath);
-                        File.Move(oldsyncfullfile, syncFullPath, MoveOptions.ReplaceExisting);
+                        Console.WriteLine("DIRMON SYNC HELPER: Renaming file '" + oldSyncFullPath + "' -> " + syncFullPath);
+                        File.Move(oldSyncFullPath, syncFullPath, MoveOptions.ReplaceExisting);
                     }
-                    else if (WaitForFileLock(oldsyncfullfile, 10) && IsDirectory(oldsyncfullfile, true))
+                    else if (WaitForFileLock(oldSyncFullPath, 10) && IsDirectory(oldSyncFullPath, true))
                     {
-                        Console.WriteLine("DIRMON SYNC HELPER: Renaming directory '" + oldsyncfullfile + "' -> " + syncFullPath);
-                        Directory.Move(oldsyncfullfile, syncFullPath, MoveOptions.ReplaceExisting);
+                        Console.WriteLine("DIRMON SYNC HELPER: Renaming directory '" + oldSyncFullPath + "' -> " + syncFullPath);
+                        Directory.Move(oldSyncFullPath, syncFullPath, MoveOptions.ReplaceExisting);
                     }
                     else if (IsFile(eventFullPath, true))
                     {
@@ -165,7 +165,7 @@ namespace SyroNor.DirectoryMonitor.Sync
                     }
                     else
                     {
-                        throw new Exception(@"DIRMON SYNC HELPER: Could not sync rename of '" + oldeventfullfile + @"' because '" + eventFullPath + @"' does not exist");
+                        throw new Exception(@"DIRMON SYNC HELPER: Could not sync rename of '" + oldEventFullPath + @"' because '" + eventFullPath + @"' does not exist");
                     }
                 }
                 else
